@@ -1,0 +1,66 @@
+using System.Configuration.Install;
+using System.ServiceProcess;
+
+namespace IMS
+{
+    [global::System.ComponentModel.RunInstallerAttribute(true)]
+    public class ProjectInstaller : Installer
+    {
+        private System.ComponentModel.IContainer components = null;
+
+        private System.ServiceProcess.ServiceProcessInstaller serviceProcessInstaller;
+
+        private System.ServiceProcess.ServiceInstaller serviceInstaller;
+        public ProjectInstaller()
+        {
+            InitializeComponent();
+        }
+
+        /// <summary>
+        /// Clean up any resources being used.
+        /// </summary>
+        /// <param name="disposing">
+        /// <para>
+        /// true
+        /// if managed resources should be disposed;
+        /// </para>
+        /// otherwise, false.
+        /// </param>
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && (components != null))
+            {
+                components.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+
+        private void InitializeComponent()
+        {
+            this.serviceProcessInstaller = new System.ServiceProcess.ServiceProcessInstaller();
+            this.serviceInstaller = new System.ServiceProcess.ServiceInstaller();
+
+            // 
+            // serviceProcessInstaller
+            // 
+            this.serviceProcessInstaller.Account = System.ServiceProcess.ServiceAccount.LocalSystem;
+            this.serviceProcessInstaller.Password = null;
+            this.serviceProcessInstaller.Username = null;
+
+            // 
+            // serviceInstaller
+            // 
+            this.serviceInstaller.DisplayName = "FiscalizationService";
+            this.serviceInstaller.ServiceName = "IMS_Fiscalization";
+            this.serviceInstaller.StartType = System.ServiceProcess.ServiceStartMode.Automatic;
+
+            // 
+            // ProjectInstaller
+            // 
+            this.Installers.AddRange(new System.Configuration.Install.Installer[] {
+            this.serviceProcessInstaller,
+            this.serviceInstaller});
+
+        }
+    }
+}
