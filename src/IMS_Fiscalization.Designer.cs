@@ -60,6 +60,7 @@ namespace IMS
                 System.Web.Http.CorsHttpConfigurationExtensions.EnableCors(config);
                 config.MaxBufferSize = 250000000;
                 config.MaxReceivedMessageSize = 250000000;
+                config.HostNameComparisonMode = System.ServiceModel.HostNameComparisonMode.Exact;
                 System.Web.Http.HttpRouteCollectionExtensions.MapHttpRoute(config.Routes, "DefaultApi", "api/{controller}/{action}/{id}", new { id = System.Web.Http.RouteParameter.Optional });
 
                 _server = new System.Web.Http.SelfHost.HttpSelfHostServer(config);
