@@ -61,6 +61,8 @@ namespace IMS
                 config.MaxBufferSize = 250000000;
                 config.MaxReceivedMessageSize = 250000000;
                 config.HostNameComparisonMode = System.ServiceModel.HostNameComparisonMode.Exact;
+                // each waiting receive holds a pool thread under Mono: the default of 100 per core starves the pool
+                config.MaxConcurrentRequests = 10;
                 System.Web.Http.HttpRouteCollectionExtensions.MapHttpRoute(config.Routes, "DefaultApi", "api/{controller}/{action}/{id}", new { id = System.Web.Http.RouteParameter.Optional });
 
                 _server = new System.Web.Http.SelfHost.HttpSelfHostServer(config);
