@@ -66,7 +66,7 @@ namespace IMS
                 System.Web.Http.HttpRouteCollectionExtensions.MapHttpRoute(config.Routes, "DefaultApi", "api/{controller}/{action}/{id}", new { id = System.Web.Http.RouteParameter.Optional });
 
                 _server = new System.Web.Http.SelfHost.HttpSelfHostServer(config);
-                _server.OpenAsync().ConfigureAwait(false);
+                _server.OpenAsync().Wait();
 
                 var response = LocalClient.GetAsync(LocalClient.BaseAddress + "api/IMSFiscal/Get").Result;
 
