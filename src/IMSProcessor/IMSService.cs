@@ -17,7 +17,6 @@ namespace IMSProcessor
     {
         private static readonly HttpClient LiveClient = new HttpClient();
 
-        #region Local
         public void Log(Logs log)
         {
             try
@@ -58,16 +57,10 @@ namespace IMSProcessor
             Try("LoadDatabaseMetaData()", () =>
             {
                 using (var connection = Open())
-                    foreach (var setting in Read(connection, "SELECT Name, Value FROM Settings", r => new KeyValuePair<string, string>(r.GetString(0), r.GetString(1))))
+                    foreach (var setting in Read(connection, "SELECT Name, Value FROM Settings WHERE Name IN ('POS_ID', 'LIVE_URL', 'TIME_RECORD', 'TIME_LOG', 'TIME_HEARTBEAT')", r => new { Name = r.GetString(0), Value = r.GetString(1) }))
                     {
-                        switch (setting.Key)
-                        {
-                            case "POS_ID": GlobalVariables.POS_ID = setting.Value; break;
-                            case "LIVE_URL": GlobalVariables.LIVE_URL = setting.Value; break;
-                            case "TIME_RECORD": GlobalVariables.TIME_RECORD = GlobalVariables.Minutes(setting.Value, GlobalVariables.TIME_RECORD); break;
-                            case "TIME_LOG": GlobalVariables.TIME_LOG = GlobalVariables.Minutes(setting.Value, GlobalVariables.TIME_LOG); break;
-                            case "TIME_HEARTBEAT": GlobalVariables.TIME_HEARTBEAT = GlobalVariables.Minutes(setting.Value, GlobalVariables.TIME_HEARTBEAT); break;
-                        }
+                        var field = typeof(GlobalVariables).GetField(setting.Name);
+                        field.SetValue(null, field.FieldType == typeof(int) ? (object)GlobalVariables.Minutes(setting.Value, (int)field.GetValue(null)) : setting.Value);
                     }
             });
         }
@@ -81,9 +74,6 @@ namespace IMSProcessor
                 File.Copy(database, Path.Combine(FullPath(GlobalVariables.BACKUP_PATH), Path.GetFileNameWithoutExtension(database) + DateTime.Now.ToString("_yyyyMMddHHmmss") + Path.GetExtension(database)));
             });
         }
-        #endregion Local
-
-        #region Live server
         public void PostBulkInvoices()
         {
             Try("PostBulkInvoices()", () =>
@@ -146,9 +136,6 @@ namespace IMSProcessor
                 }
             });
         }
-        #endregion Live server
-
-        #region Private Methods
         private void Try(string method, Action action)
         {
             try
@@ -211,6 +198,5 @@ namespace IMSProcessor
             response.EnsureSuccessStatusCode();
             return JsonConvert.DeserializeObject<T>(response.Content.ReadAsStringAsync().Result);
         }
-        #endregion Private Methods
     }
 }

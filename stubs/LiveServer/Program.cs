@@ -57,28 +57,27 @@ namespace LiveServer
             var request = context.Request;
             var body = new MemoryStream();
             request.InputStream.CopyTo(body);
+            string text = Encoding.UTF8.GetString(body.ToArray());
             object answer;
             switch (request.Url.AbsolutePath.TrimEnd('/'))
             {
                 case "/api/Invoices":
-                    var invoices = JArray.Parse(Encoding.UTF8.GetString(body.ToArray())).Where(x => !string.IsNullOrEmpty((string)x["InvoiceNumber"])).ToList();
-                    foreach (var invoice in invoices)
-                        File.WriteAllText(Path.Combine(data, "Invoices", Path.GetFileName((string)invoice["InvoiceNumber"]) + ".json"), invoice.ToString());
+                    var invoices = JArray.Parse(text).Where(x => !string.IsNullOrEmpty((string)x["InvoiceNumber"])).ToList();
+                    invoices.ForEach(x => File.WriteAllText(Path.Combine(data, "Invoices", Path.GetFileName((string)x["InvoiceNumber"]) + ".json"), x.ToString()));
                     answer = invoices.Select(x => (string)x["InvoiceNumber"]);
                     break;
                 case "/api/Logs":
-                    var logs = JArray.Parse(Encoding.UTF8.GetString(body.ToArray())).Where(x => x["Id"] != null).ToList();
+                    var logs = JArray.Parse(text).Where(x => x["Id"] != null).ToList();
                     File.AppendAllLines(Path.Combine(data, "Logs.txt"), logs.Select(x => x.ToString(Formatting.None)));
                     answer = logs.Select(x => (long)x["Id"]);
                     break;
                 case "/api/Heartbeat":
-                    File.AppendAllLines(Path.Combine(data, "Heartbeats.txt"), new[] { JObject.Parse(Encoding.UTF8.GetString(body.ToArray())).ToString(Formatting.None) });
+                    File.AppendAllLines(Path.Combine(data, "Heartbeats.txt"), new[] { JObject.Parse(text).ToString(Formatting.None) });
                     answer = "Alive";
                     break;
                 case "/api/Backup":
-                    string name = Path.GetFileName(request.QueryString["posId"] + "_" + request.QueryString["name"]);
-                    File.WriteAllBytes(Path.Combine(data, "Backups", name), body.ToArray());
-                    answer = name;
+                    answer = Path.GetFileName(request.QueryString["posId"] + "_" + request.QueryString["name"]);
+                    File.WriteAllBytes(Path.Combine(data, "Backups", (string)answer), body.ToArray());
                     break;
                 case "/api/Version":
                     string version = Path.Combine(data, "Version.txt");

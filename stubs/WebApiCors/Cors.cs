@@ -7,9 +7,8 @@ using System.Net;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Web.Http.Controllers;
 using System.Web.Http.Cors;
-using System.Web.Http.Hosting;
+using System.Web.Http.Controllers;
 
 namespace System.Web.Http.Cors
 {
@@ -25,14 +24,14 @@ namespace System.Web.Http.Cors
             Methods = Split(methods);
         }
 
-        private static string[] Split(string values)
+        internal static string[] Split(string values)
         {
             return values.Split(',').Select(x => x.Trim()).Where(x => x.Length > 0).ToArray();
         }
 
         internal static bool Allows(string[] allowed, IEnumerable<string> values)
         {
-            return allowed.Contains("*") || values.All(x => allowed.Contains(x.Trim(), StringComparer.OrdinalIgnoreCase));
+            return allowed.Contains("*") || values.All(x => allowed.Contains(x, StringComparer.OrdinalIgnoreCase));
         }
     }
 
@@ -48,18 +47,20 @@ namespace System.Web.Http.Cors
         protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
             IEnumerable<string> origin, method, headers;
-            EnableCorsAttribute policy = request.Headers.TryGetValues("Origin", out origin) ? FindPolicy(request) : null;
+            HttpControllerDescriptor controller;
+            var routeData = _configuration.Routes.GetRouteData(request);
+            if (!request.Headers.TryGetValues("Origin", out origin) || routeData == null || !_configuration.Services.GetHttpControllerSelector().GetControllerMapping().TryGetValue(routeData.Values["controller"] as string ?? "", out controller))
+                return await base.SendAsync(request, cancellationToken);
+            var policy = controller.GetCustomAttributes<EnableCorsAttribute>().FirstOrDefault();
             if (policy == null || !EnableCorsAttribute.Allows(policy.Origins, origin))
                 return await base.SendAsync(request, cancellationToken);
 
             HttpResponseMessage response;
             if (request.Method == HttpMethod.Options && request.Headers.TryGetValues("Access-Control-Request-Method", out method))
             {
-                if (!request.Headers.TryGetValues("Access-Control-Request-Headers", out headers))
-                    headers = new string[0];
-                headers = headers.SelectMany(x => x.Split(',')).Select(x => x.Trim()).Where(x => x.Length > 0).ToArray();
+                headers = request.Headers.TryGetValues("Access-Control-Request-Headers", out headers) ? EnableCorsAttribute.Split(string.Join(",", headers)) : new string[0];
                 if (!EnableCorsAttribute.Allows(policy.Methods, method) || !EnableCorsAttribute.Allows(policy.Headers, headers))
-                    return new HttpResponseMessage(HttpStatusCode.BadRequest) { Content = new StringContent("The CORS policy does not allow this request") };
+                    return new HttpResponseMessage(HttpStatusCode.BadRequest);
                 response = new HttpResponseMessage(HttpStatusCode.OK);
                 response.Headers.Add("Access-Control-Allow-Methods", method);
                 if (headers.Any())
@@ -69,23 +70,6 @@ namespace System.Web.Http.Cors
                 response = await base.SendAsync(request, cancellationToken);
             response.Headers.Add("Access-Control-Allow-Origin", policy.Origins.Contains("*") ? "*" : origin.First());
             return response;
-        }
-
-        private EnableCorsAttribute FindPolicy(HttpRequestMessage request)
-        {
-            var routeData = _configuration.Routes.GetRouteData(request);
-            if (routeData == null)
-                return null;
-            request.Properties[HttpPropertyKeys.HttpRouteDataKey] = routeData;
-            try
-            {
-                HttpControllerDescriptor controller = _configuration.Services.GetHttpControllerSelector().SelectController(request);
-                return controller.GetCustomAttributes<EnableCorsAttribute>().FirstOrDefault();
-            }
-            catch (HttpResponseException)
-            {
-                return null;
-            }
         }
     }
 }
