@@ -78,7 +78,13 @@ namespace IMS.Tests
             Assert.Equal("Provided Data has errors", (string)errors["Message"]);
             Assert.Equal(new[] { "Item Name is empty or invalid." }, errors["Errors"].ToObject<string[]>());
         }
+    }
 
+    /// <summary>
+    /// What installutil runs, without the service started
+    /// </summary>
+    public class InstallerTests
+    {
         [Fact]
         public void InstallerRegistersTheService()
         {

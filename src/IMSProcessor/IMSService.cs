@@ -69,11 +69,12 @@ namespace IMSProcessor
         {
             Try("BackupFile()", () =>
             {
-                string database = FullPath(GlobalVariables.DB_PATH);
-                Directory.CreateDirectory(FullPath(GlobalVariables.BACKUP_PATH));
-                File.Copy(database, Path.Combine(FullPath(GlobalVariables.BACKUP_PATH), Path.GetFileNameWithoutExtension(database) + DateTime.Now.ToString("_yyyyMMddHHmmss") + Path.GetExtension(database)));
+                string database = FullPath(GlobalVariables.DB_PATH), folder = FullPath(GlobalVariables.BACKUP_PATH);
+                Directory.CreateDirectory(folder);
+                File.Copy(database, Path.Combine(folder, Path.GetFileNameWithoutExtension(database) + DateTime.Now.ToString("_yyyyMMddHHmmss") + Path.GetExtension(database)));
             });
         }
+
         public void PostBulkInvoices()
         {
             Try("PostBulkInvoices()", () =>
@@ -136,6 +137,7 @@ namespace IMSProcessor
                 }
             });
         }
+
         private void Try(string method, Action action)
         {
             try
