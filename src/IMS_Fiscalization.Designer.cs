@@ -43,12 +43,12 @@ namespace IMS
 
             tmrPostLog.Elapsed += new System.Timers.ElapsedEventHandler(this.tmrPostLog_Elapsed);
             tmrPostLog.Interval = IMS.Core.GlobalVariables.TIME_LOG * 1000 * 60;
-            tmrPostInvoice.AutoReset = false;
+            tmrPostLog.AutoReset = false;
             tmrPostLog.Enabled = true;
 
             tmrHeartbeat.Elapsed += new System.Timers.ElapsedEventHandler(this.tmrHeartbeat_Elapsed);
             tmrHeartbeat.Interval = IMS.Core.GlobalVariables.TIME_HEARTBEAT * 1000 * 60;
-            tmrPostInvoice.AutoReset = false;
+            tmrHeartbeat.AutoReset = false;
             tmrHeartbeat.Enabled = true;
         }
         protected override void OnStart(string[] args)
@@ -97,7 +97,7 @@ namespace IMS
         {
             if (_server != null)
             {
-                _server.CloseAsync().ConfigureAwait(false);
+                _server.CloseAsync().Wait();
                 _server.Dispose();
             }
 

@@ -58,14 +58,19 @@ namespace IMS.Tests
         }
 
         [Fact]
-        public void PreflightFromAnotherOriginGetsCorsHeaders()
+        public void PreflightFromALocalPageGetsCorsHeadersAndAForeignOneNone()
         {
             var request = new HttpRequestMessage(HttpMethod.Options, Api + "GetInvoiceNumberByModel");
-            request.Headers.Add("Origin", "http://pos.example");
+            request.Headers.Add("Origin", "http://localhost");
             request.Headers.Add("Access-Control-Request-Method", "POST");
             var response = Setup.Client.SendAsync(request).Result;
-            Assert.Equal("*", response.Headers.GetValues("Access-Control-Allow-Origin").Single());
+            Assert.Equal("http://localhost", response.Headers.GetValues("Access-Control-Allow-Origin").Single());
             Assert.Equal("POST", response.Headers.GetValues("Access-Control-Allow-Methods").Single());
+
+            request = new HttpRequestMessage(HttpMethod.Options, Api + "GetInvoiceNumberByModel");
+            request.Headers.Add("Origin", "http://pos.example");
+            request.Headers.Add("Access-Control-Request-Method", "POST");
+            Assert.False(Setup.Client.SendAsync(request).Result.Headers.Contains("Access-Control-Allow-Origin"));
         }
 
         [Fact]

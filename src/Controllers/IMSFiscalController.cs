@@ -10,7 +10,7 @@ using System.Web.Http.Cors;
 
 namespace IMS.Controllers
 {
-    [EnableCors(origins: "*", headers: "*", methods: "*")]
+    [EnableCors(origins: "http://localhost,http://127.0.0.1", headers: "*", methods: "*")]
     public class IMSFiscalController : ApiController
     {
         IIMSService _Service = null;
@@ -55,7 +55,7 @@ namespace IMS.Controllers
                                           .SelectMany(x => x.Errors)
                                           .Select(x => x.ErrorMessage == "" ? x.Exception.Message : x.ErrorMessage));
 
-                    var index = error.IndexOf("in ");
+                    var index = error.IndexOf(" in ");
                     if (index >= 0)
                         error = error.Remove(index);
                     response = Request.CreateResponse(HttpStatusCode.OK, new InvoiceResponseModel("Not Available", ((int)GlobalEnums.StatusCodes.InvoiceModelNotValid).ToString(), GlobalEnums.GetEnumDescription((GlobalEnums.StatusCodes)GlobalEnums.StatusCodes.InvoiceModelNotValid), error));
