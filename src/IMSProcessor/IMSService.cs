@@ -57,10 +57,16 @@ namespace IMSProcessor
             Try("LoadDatabaseMetaData()", () =>
             {
                 using (var connection = Open())
-                    foreach (var setting in Read(connection, "SELECT Name, Value FROM Settings WHERE Name IN ('POS_ID', 'LIVE_URL', 'TIME_RECORD', 'TIME_LOG', 'TIME_HEARTBEAT')", r => new { Name = r.GetString(0), Value = r.GetString(1) }))
+                    foreach (var setting in Read(connection, "SELECT Name, Value FROM Settings", r => new KeyValuePair<string, string>(r.GetString(0), r.GetString(1))))
                     {
-                        var field = typeof(GlobalVariables).GetField(setting.Name);
-                        field.SetValue(null, field.FieldType == typeof(int) ? (object)GlobalVariables.Minutes(setting.Value, (int)field.GetValue(null)) : setting.Value);
+                        switch (setting.Key)
+                        {
+                            case "POS_ID": GlobalVariables.POS_ID = setting.Value; break;
+                            case "LIVE_URL": GlobalVariables.LIVE_URL = setting.Value; break;
+                            case "TIME_RECORD": GlobalVariables.TIME_RECORD = GlobalVariables.Minutes(setting.Value, GlobalVariables.TIME_RECORD); break;
+                            case "TIME_LOG": GlobalVariables.TIME_LOG = GlobalVariables.Minutes(setting.Value, GlobalVariables.TIME_LOG); break;
+                            case "TIME_HEARTBEAT": GlobalVariables.TIME_HEARTBEAT = GlobalVariables.Minutes(setting.Value, GlobalVariables.TIME_HEARTBEAT); break;
+                        }
                     }
             });
         }
