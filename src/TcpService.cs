@@ -44,7 +44,6 @@ namespace IMS
 
         #region Declaration
         readonly IIMSService _Service = null;
-        readonly string invoiceNumber = string.Empty;
         #endregion
 
         #region  Constructor

@@ -14,12 +14,12 @@ namespace IMS.Controllers
     public class IMSFiscalController : ApiController
     {
         IIMSService _Service = null;
-        readonly string invoiceNumber = string.Empty;
+
         public IMSFiscalController()
         {
             _Service = new IMSService();
         }
-        #region TCP
+        #region Post
 
         /// <summary>
         /// Get Invoice Number by Model
@@ -35,7 +35,7 @@ namespace IMS.Controllers
             {
                 if (invoice == null)
                 {
-                    response = Request.CreateResponse(HttpStatusCode.OK, new InvoiceResponseModel("Not Available", ((int)GlobalEnums.StatusCodes.InvoiceModelNotFound).ToString(), GlobalEnums.GetEnumDescription((GlobalEnums.StatusCodes)GlobalEnums.StatusCodes.InvoiceModelNotFound), null));
+                    response = Request.CreateResponse(HttpStatusCode.OK, new InvoiceResponseModel("Not Available", ((int)GlobalEnums.StatusCodes.InvoiceModelNotFound).ToString(), GlobalEnums.GetEnumDescription(GlobalEnums.StatusCodes.InvoiceModelNotFound), null));
                     _Service.Log(new Logs() { Message = GlobalVariables.DATE + "Invoice Model not valid", TypeId = (int)GlobalEnums.EventLogType.Exception, IsSynced = false });
                 }
                 else if (ModelState.IsValid)
@@ -43,32 +43,32 @@ namespace IMS.Controllers
                     string invoiceNumber = _Service.GenerateFiscalNumber(invoice);
                     if (string.IsNullOrEmpty(invoiceNumber))
                     {
-                        response = Request.CreateResponse(HttpStatusCode.OK, new InvoiceResponseModel("Not Available", ((int)GlobalEnums.StatusCodes.InvoiceNumberNotFound).ToString(), GlobalEnums.GetEnumDescription((GlobalEnums.StatusCodes)GlobalEnums.StatusCodes.InvoiceNumberNotFound), null));
+                        response = Request.CreateResponse(HttpStatusCode.OK, new InvoiceResponseModel("Not Available", ((int)GlobalEnums.StatusCodes.InvoiceNumberNotFound).ToString(), GlobalEnums.GetEnumDescription(GlobalEnums.StatusCodes.InvoiceNumberNotFound), null));
                         _Service.Log(new Logs() { Message = GlobalVariables.DATE + string.Format(Messages.INVOICE_NOT_AVAILABLE, " for " + invoice.USIN), TypeId = (int)GlobalEnums.EventLogType.Exception, IsSynced = false });
                     }
                     else
-                        response = Request.CreateResponse(HttpStatusCode.OK, new InvoiceResponseModel(invoiceNumber, ((int)GlobalEnums.StatusCodes.InvoiceNumberFound).ToString(), GlobalEnums.GetEnumDescription((GlobalEnums.StatusCodes)GlobalEnums.StatusCodes.InvoiceNumberFound), null));
+                        response = Request.CreateResponse(HttpStatusCode.OK, new InvoiceResponseModel(invoiceNumber, ((int)GlobalEnums.StatusCodes.InvoiceNumberFound).ToString(), GlobalEnums.GetEnumDescription(GlobalEnums.StatusCodes.InvoiceNumberFound), null));
                 }
                 else
                 {
-                    string error = string.Join(", ", base.ModelState.Values
+                    string error = string.Join(", ", ModelState.Values
                                           .SelectMany(x => x.Errors)
                                           .Select(x => x.ErrorMessage == "" ? x.Exception.Message : x.ErrorMessage));
 
                     var index = error.IndexOf(" in ");
                     if (index >= 0)
                         error = error.Remove(index);
-                    response = Request.CreateResponse(HttpStatusCode.OK, new InvoiceResponseModel("Not Available", ((int)GlobalEnums.StatusCodes.InvoiceModelNotValid).ToString(), GlobalEnums.GetEnumDescription((GlobalEnums.StatusCodes)GlobalEnums.StatusCodes.InvoiceModelNotValid), error));
+                    response = Request.CreateResponse(HttpStatusCode.OK, new InvoiceResponseModel("Not Available", ((int)GlobalEnums.StatusCodes.InvoiceModelNotValid).ToString(), GlobalEnums.GetEnumDescription(GlobalEnums.StatusCodes.InvoiceModelNotValid), error));
                     _Service.Log(new Logs() { Message = GlobalVariables.DATE + string.Format(Messages.INVOICE_NOT_AVAILABLE, " for " + invoice.USIN + " Error:" + error), TypeId = (int)GlobalEnums.EventLogType.Exception, IsSynced = false });
 
                 }
             }
             catch (Exception ex)
             {
-                response = Request.CreateResponse(HttpStatusCode.OK, new InvoiceResponseModel("Not Available", ((int)GlobalEnums.StatusCodes.Error).ToString(), GlobalEnums.GetEnumDescription((GlobalEnums.StatusCodes)GlobalEnums.StatusCodes.Error), ex.Message));
+                response = Request.CreateResponse(HttpStatusCode.OK, new InvoiceResponseModel("Not Available", ((int)GlobalEnums.StatusCodes.Error).ToString(), GlobalEnums.GetEnumDescription(GlobalEnums.StatusCodes.Error), ex.Message));
                 _Service.Log(new Logs() { Message = GlobalVariables.DATE + "Post(Invoice invoice): " + (ex.InnerException != null ? ex.InnerException.Message : ex.Message), TypeId = (int)GlobalEnums.EventLogType.Exception, IsSynced = false });
             }
-            return await Task.Run(() => { return response; }); ;
+            return await Task.Run(() => { return response; });
         }
 
         /// <summary>
@@ -83,9 +83,10 @@ namespace IMS.Controllers
             return await Post(invoice);
         }
         #endregion Post
-    public async Task<System.Collections.Generic.IEnumerable<string>> Get()
-    {
-      return await Task.Run(() => { return new string[] { "Service is responding" }; });
+
+        public async Task<System.Collections.Generic.IEnumerable<string>> Get()
+        {
+            return await Task.Run(() => { return new string[] { "Service is responding" }; });
+        }
     }
-  }
 }
