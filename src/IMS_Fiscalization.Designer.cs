@@ -22,6 +22,7 @@ namespace IMS
                 return _localClient;
             }
         }
+
         IMSProcessor.IIMSService _Service = new IMSProcessor.IMSService();
         private static System.Net.Http.HttpClient _localClient = null;
         private static System.Net.Http.HttpClient _liveClient = null;
@@ -32,6 +33,7 @@ namespace IMS
         private System.Timers.Timer tmrPostLog = new System.Timers.Timer();
 
         private System.Timers.Timer tmrHeartbeat = new System.Timers.Timer();
+
         public IMS_Fiscalization()
         {
             InitializeComponent();
@@ -51,6 +53,7 @@ namespace IMS
             tmrHeartbeat.AutoReset = false;
             tmrHeartbeat.Enabled = true;
         }
+
         protected override void OnStart(string[] args)
         {
             try
@@ -105,7 +108,6 @@ namespace IMS
             {
                 myServiceHost.Close();
             }
-
 
             if (tmrPostInvoice.Enabled)
             {
@@ -194,7 +196,7 @@ namespace IMS
         }
 
         private void InitializeComponent()
-            {
+        {
             this.ServiceName = "TcpService";
         }
     }

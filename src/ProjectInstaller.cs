@@ -3,7 +3,7 @@ using System.ServiceProcess;
 
 namespace IMS
 {
-    [global::System.ComponentModel.RunInstallerAttribute(true)]
+    [System.ComponentModel.RunInstaller(true)]
     public class ProjectInstaller : Installer
     {
         private System.ComponentModel.IContainer components = null;
@@ -11,6 +11,7 @@ namespace IMS
         private System.ServiceProcess.ServiceProcessInstaller serviceProcessInstaller;
 
         private System.ServiceProcess.ServiceInstaller serviceInstaller;
+
         public ProjectInstaller()
         {
             InitializeComponent();
@@ -19,13 +20,7 @@ namespace IMS
         /// <summary>
         /// Clean up any resources being used.
         /// </summary>
-        /// <param name="disposing">
-        /// <para>
-        /// true
-        /// if managed resources should be disposed;
-        /// </para>
-        /// otherwise, false.
-        /// </param>
+        /// <param name="disposing">true if managed resources should be disposed; otherwise, false.</param>
         protected override void Dispose(bool disposing)
         {
             if (disposing && (components != null))
