@@ -60,17 +60,18 @@ namespace IMS.Tests
         [Fact]
         public void PreflightFromALocalPageGetsCorsHeadersAndAForeignOneNone()
         {
-            var request = new HttpRequestMessage(HttpMethod.Options, Api + "GetInvoiceNumberByModel");
-            request.Headers.Add("Origin", "http://localhost");
-            request.Headers.Add("Access-Control-Request-Method", "POST");
-            var response = Setup.Client.SendAsync(request).Result;
+            HttpResponseMessage Preflight(string origin)
+            {
+                var request = new HttpRequestMessage(HttpMethod.Options, Api + "GetInvoiceNumberByModel");
+                request.Headers.Add("Origin", origin);
+                request.Headers.Add("Access-Control-Request-Method", "POST");
+                return Setup.Client.SendAsync(request).Result;
+            }
+
+            var response = Preflight("http://localhost");
             Assert.Equal("http://localhost", response.Headers.GetValues("Access-Control-Allow-Origin").Single());
             Assert.Equal("POST", response.Headers.GetValues("Access-Control-Allow-Methods").Single());
-
-            request = new HttpRequestMessage(HttpMethod.Options, Api + "GetInvoiceNumberByModel");
-            request.Headers.Add("Origin", "http://pos.example");
-            request.Headers.Add("Access-Control-Request-Method", "POST");
-            Assert.False(Setup.Client.SendAsync(request).Result.Headers.Contains("Access-Control-Allow-Origin"));
+            Assert.False(Preflight("http://pos.example").Headers.Contains("Access-Control-Allow-Origin"));
         }
 
         [Fact]
